@@ -98,7 +98,7 @@ namespace GalviRio.Client
         {
             RegisterNuiCallbackType("SelectionMade");
             EventHandlers["__cfx_nui:SelectionMade"] += new Action<IDictionary<string, object>, CitizenFX.Core.CallbackDelegate>((data, cb) => {
-                if (data.TryGetValue("index", out var index))
+                if (!data.TryGetValue("index", out var index))
                 {
                     cb(new { error = "Selection not specified!" });
                 }

@@ -1,0 +1,15 @@
+fx_version 'cerulean'
+game 'gta5'
+
+client_scripts {
+    'Client/bin/Release/**/publish/*.net.dll',
+    'Client/target.lua'
+}
+
+server_script 'Server/bin/Release/**/publish/*.net.dll'
+
+files {
+    'Client/bin/Release/**/publish/*.dll',
+    'settings.ini',
+    'Vending.json'
+}
