@@ -8,8 +8,12 @@ client_scripts {
 
 server_script 'Server/bin/Release/**/publish/*.net.dll'
 
+ui_page 'html/index.html'
+
 files {
     'Client/bin/Release/**/publish/*.dll',
     'settings.ini',
-    'Vending.json'
+    'Vending.json',
+    'html/index.html',
+    'html/sounds/*.ogg'
 }
