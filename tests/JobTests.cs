@@ -4,6 +4,7 @@ using Xunit;
 public class JobTests
 {
     const string Prompt = "3D text at (0.00, 1.00, 1.00): Press [E] to use Vending Machine";
+    const string BuySoda = "money 5; seed 1; wait 3000; spawn prop_vend_soda_01; wait 1500; press 38; wait 20000";
     const string UseSnackMachine = "seed 1; wait 3000; spawn prop_vend_snak_01; wait 1500; press 38; wait 9000";
     static readonly (string, string) OxTarget = ("UseOxTarget=false", "UseOxTarget=true");
 
@@ -65,7 +66,7 @@ public class JobTests
     [Fact]
     public void BuysTheOnlyItemOfAMachineWithoutAMenu()
     {
-        string output = Host.Play("money 5; seed 1; wait 3000; spawn prop_vend_soda_01; wait 1500; press 38; wait 20000");
+        string output = Host.Play(BuySoda);
         Assert.DoesNotContain("OpenNui", output);
         Assert.Contains("ox_inventory: RemoveItem money 1: taken, 4 money left", output);
         Assert.Contains("Object attached: prop_ecola_can to mp_m_freemode_01 at bone 57005", output);
@@ -85,7 +86,7 @@ public class JobTests
     [Fact]
     public void MachineSoundsComeBackFromTheServerWithAVolumeByDistanceFor30Seconds()
     {
-        string output = Host.Play("money 5; seed 1; wait 3000; spawn prop_vend_soda_01; wait 1500; press 38; wait 20000; wait 30000; wait 1000");
+        string output = Host.Play($"{BuySoda}; wait 30000; wait 1000");
         Assert.Contains("NUI message: {\"action\":\"sendSound\",\"submissionVolume\":0.475,\"submissionFile\":\"Pay\",\"maxVolume\":0.5,\"radius\":20.0,\"distance\":1.0,\"loop\":false}", output);
         Assert.Contains("\"submissionFile\":\"SodaSuccess\"", output);
         Assert.Contains("NUI message: {\"action\":\"updateDistance\",\"submissionVolume\":0.0,\"submissionFile\":\"\",\"maxVolume\":0.0,\"radius\":20.0,\"distance\":1.0,\"loop\":false}", output.After("wait 30000"));
