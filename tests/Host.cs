@@ -12,7 +12,7 @@ static class Host
         return dir;
     }
 
-    // clientSettings: replacements made in the client's copy of settings.ini only.
+    // clientSettings: replacements made in the client's copy of the resource's files only.
     public static string Play(string commands, params (string from, string to)[] clientSettings)
     {
         string client = Resource;
@@ -21,10 +21,11 @@ static class Host
             client = Directory.CreateTempSubdirectory("vending").FullName;
             Directory.CreateDirectory(Path.Combine(client, "Client"));
             foreach (string file in new[] { "settings.ini", "Vending.json", "Client/target.lua" })
-                File.Copy(Path.Combine(Resource, file), Path.Combine(client, file));
-            string settings = File.ReadAllText(Path.Combine(client, "settings.ini"));
-            foreach (var (from, to) in clientSettings) settings = settings.Replace(from, to);
-            File.WriteAllText(Path.Combine(client, "settings.ini"), settings);
+            {
+                string text = File.ReadAllText(Path.Combine(Resource, file));
+                foreach (var (from, to) in clientSettings) text = text.Replace(from, to);
+                File.WriteAllText(Path.Combine(client, file), text);
+            }
         }
         var start = new ProcessStartInfo("dotnet") { RedirectStandardInput = true, RedirectStandardOutput = true };
         foreach (string arg in new[] { Path.Combine(AppContext.BaseDirectory, "Host.dll"), Resource, client }) start.ArgumentList.Add(arg);

@@ -46,6 +46,11 @@ public class JobTests
         Assert.Contains("Object attached: prop_choc_ego to mp_m_freemode_01 at bone 57005", bought);
         Assert.Contains("Animation: mp_player_inteat@burger mp_player_int_eat_burger", bought);
         Assert.Contains("Object detached: prop_choc_ego", output.After("press 73"));
+
+        string perItemAnimations = Host.Play($"money 10; {UseSnackMachine}; nui SelectionMade {{\"index\":\"Chocolate\"}}; wait 6000",
+            ("\"mp_player_inteat@burger\"", "\"mp_player_inteat@burger,mp_player_intdrink,mp_player_inteat@burger\""),
+            ("\"mp_player_int_eat_burger\"", "\"mp_player_int_eat_burger,loop_bottle,mp_player_int_eat_burger\""));
+        Assert.Contains("Animation: mp_player_intdrink loop_bottle", perItemAnimations);
     }
 
     [Fact]

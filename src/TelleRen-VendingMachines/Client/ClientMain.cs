@@ -362,11 +362,11 @@ namespace GalviRio.Client
                 {
                     if (prices != null)
                     {
-                        TriggerServerEvent("TelleRen-VendingMachines:Pay", double.Parse(prices[selectedIndex]), Game.Player.Handle);
+                        TriggerServerEvent("TelleRen-VendingMachines:Pay", selected.model, selectedIndex);
                     }
                     else
                     {
-                        TriggerServerEvent("TelleRen-VendingMachines:Pay", double.Parse(selected.prices), Game.Player.Handle);
+                        TriggerServerEvent("TelleRen-VendingMachines:Pay", selected.model, 0);
                     }
 
                     int expireTimer = GetGameTimer() + 5000;
@@ -442,19 +442,21 @@ namespace GalviRio.Client
                             item_rot.X, item_rot.Y, item_rot.Z,
                             true, true, false, true, 2, true);
 
-                        if (selected.givesAnimDict.Contains("SCENARIO:"))
+                        string animDict = givesAnimDict != null ? givesAnimDict[selectedIndex] : selected.givesAnimDict;
+                        string anim = givesAnim != null ? givesAnim[selectedIndex] : selected.givesAnim;
+                        if (animDict.Contains("SCENARIO:"))
                         {
                             TaskStartScenarioAtPosition(
                                 Game.PlayerPed.Handle,
-                                selected.givesAnimDict.Replace("SCENARIO:", ""),
+                                animDict.Replace("SCENARIO:", ""),
                                 Game.PlayerPed.Position.X,
                                 Game.PlayerPed.Position.Y,
                                 Game.PlayerPed.Position.Z,
                                 Game.PlayerPed.Heading,
-                                int.Parse(selected.givesAnim), false, false
+                                int.Parse(anim), false, false
                                 );
 
-                            await Delay(int.Parse(selected.givesAnim));
+                            await Delay(int.Parse(anim));
                             DeleteEntity(ref prop);
                             prop = -1;
                             Game.PlayerPed.Task.ClearAll();
@@ -463,11 +465,11 @@ namespace GalviRio.Client
                         }
                         else
                         {
-                            await utils.LoadAnim(selected.givesAnimDict);
+                            await utils.LoadAnim(animDict);
                             TaskPlayAnim(
                                 Game.PlayerPed.Handle,
-                                selected.givesAnimDict,
-                                selected.givesAnim,
+                                animDict,
+                                anim,
                                 -1.0f,
                                 -1.0f,
                                 -1,
@@ -488,7 +490,7 @@ namespace GalviRio.Client
                             {
                                 this.Tick += AnimWatcher;
                                 isAnim = true;
-                                EnsureAnim(selected.givesAnimDict, selected.givesAnim);
+                                EnsureAnim(animDict, anim);
                             }
                         }
                     }
@@ -507,7 +509,7 @@ namespace GalviRio.Client
             {
                 if (config.GetBoolValue("settings", "useMoney", true))
                 {
-                    TriggerServerEvent("TelleRen-VendingMachines:Pay", double.Parse(selected.prices), Game.Player.Handle);
+                    TriggerServerEvent("TelleRen-VendingMachines:Pay", selected.model, 0);
                     while (isPaid == -1)
                     {
                         await Delay(1);

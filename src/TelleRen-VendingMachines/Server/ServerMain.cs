@@ -1,17 +1,21 @@
 namespace GalviRio.Server
 {
     using CitizenFX.Core;
+    using Newtonsoft.Json.Linq;
     using System;
+    using System.Linq;
+    using static CitizenFX.Core.Native.API;
 
     public class ServerMain : BaseScript
     {
         Config.Reader.iniconfig config = new Config.Reader.iniconfig("TelleRen-VendingMachines", "settings.ini");
+        JArray vendingMachines = JArray.Parse(LoadResourceFile("TelleRen-VendingMachines", "Vending.json"));
 
         public ServerMain()
         {
             EventHandlers["TelleRen-VendingMachines:PlayerSpawned"] += new Action<Player>(PlayerSpawned);
             EventHandlers["TelleRen-VendingMachines:DesyncProtector"] += new Action<Player, string>(DesyncProtector);
-            EventHandlers["TelleRen-VendingMachines:Pay"] += new Action<Player, double, int>(Pay);
+            EventHandlers["TelleRen-VendingMachines:Pay"] += new Action<Player, string, int>(Pay);
             EventHandlers["TelleRen-VendingMachines-Server:SoundToCoords"] += new Action<float, float, float, float, string, float, bool>(SoundToCoords);
         }
 
@@ -31,8 +35,10 @@ namespace GalviRio.Server
             }
         }
 
-        private void Pay([FromSource] Player player, double price, int handle)
+        // The price is the server's own, from Vending.json: index is the item's place in the machine's prices.
+        private void Pay([FromSource] Player player, string model, int index)
         {
+            double price = double.Parse(((string)vendingMachines.First(m => (string)m["model"] == model)["prices"]).Split(',')[index]);
             bool paid = Exports["ox_inventory"].RemoveItem(int.Parse(player.Handle), "money", price) == true;
             player.TriggerEvent("TelleRen-VendingMachines:IsPaid", paid);
         }
