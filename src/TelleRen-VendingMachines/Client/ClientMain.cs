@@ -20,7 +20,6 @@ namespace GalviRio.Client
         bool isVending = false;
         Vector3 VM = Vector3.Zero;
         Prop _vm = null;
-        ControlKey Keys = new ControlKey();
         int prop = -1;
         int isPaid = -1;
         bool waitingNui = false;
@@ -31,7 +30,7 @@ namespace GalviRio.Client
         string DesyncKey = "";
         bool isStarted = false;
         bool desynced = false;
-        bool VendingWacherRunning = false;
+        bool VendingWatcherRunning = false;
         bool ShowVendingPromptWatcherRunning = false;
         List<VendingMachine> vendingMachines = new List<VendingMachine>();
         float SoundRadius = 0.0f;
@@ -116,10 +115,10 @@ namespace GalviRio.Client
 
             vmHashes = hashes.Split(',');
 
-            if (!VendingWacherRunning && !config.GetBoolValue("settings", "UseOxTarget", true))
+            if (!VendingWatcherRunning && !config.GetBoolValue("settings", "UseOxTarget", true))
             {
                 this.Tick += VendingWatcher;
-                VendingWacherRunning = true;
+                VendingWatcherRunning = true;
             }
 
             if (!ShowVendingPromptWatcherRunning)
@@ -189,10 +188,10 @@ namespace GalviRio.Client
                 {
                     if (DoesEntityExist(prop))
                     {
-                        Prop Prop = new Prop(prop);
+                        Prop vendingMachine = new Prop(prop);
                         return new Dictionary<string, object>()
                         {
-                            ["isAlive"] = Prop.IsAlive,
+                            ["isAlive"] = vendingMachine.IsAlive,
                             ["isVending"] = isVending
                         };
                     }
@@ -622,7 +621,7 @@ namespace GalviRio.Client
 
         private async Task AnimWatcher()
         {
-            if (IsControlJustReleased(0, Keys.FindKey("X")))
+            if (IsControlJustReleased(0, keys.FindKey("X")))
             {
                 DetachEntity(prop, false, false);
                 prop = -1;
@@ -778,9 +777,9 @@ namespace GalviRio.Client
             if (soundFile == "")
                 Tick -= PosUpdate;
 
-            Vector3 LOS = Game.Player.Character.Position;
+            Vector3 myPos = Game.Player.Character.Position;
 
-            float distance = Vdist(LOS.X, LOS.Y, LOS.Z, positionX, positionY, positionZ);
+            float distance = Vdist(myPos.X, myPos.Y, myPos.Z, positionX, positionY, positionZ);
             float mod = soundVolume / soundRadius;
             float vol = soundVolume - (distance * mod);
 
