@@ -110,7 +110,7 @@ namespace GalviRio.Client
 
             foreach (VendingMachine v in vendingMachines)
             {
-                hashes += $"{GetHashKey(v.model).ToString()},";
+                hashes += $"{GetHashKey(v.model)},";
             }
 
             vmHashes = hashes.Split(',');
@@ -138,7 +138,7 @@ namespace GalviRio.Client
 
         private void DebugWriteLine(string message, bool force = false)
         {
-            if ((config.GetBoolValue("settings", "debug", false) | force))
+            if (config.GetBoolValue("settings", "debug", false) || force)
             {
                 Debug.WriteLine($"[TelleRen-VendingMachines] " + message);
             }
@@ -255,8 +255,7 @@ namespace GalviRio.Client
 
         private void DoVendingEvent(object data)
         {
-            dynamic netTable = data;
-            int obj = utils.GetEntityFromTargetData(netTable);
+            int obj = utils.GetEntityFromTargetData(data);
             Prop vendingMachine = new Prop(obj);
             _vm = vendingMachine;
             DoVending(vendingMachine);
@@ -687,7 +686,7 @@ namespace GalviRio.Client
 
             foreach (Prop currentEntity in World.GetAllProps())
             {
-                if (vmHashes.ToList().Contains(currentEntity.Model.Hash.ToString()))
+                if (vmHashes.Contains(currentEntity.Model.Hash.ToString()))
                 {
                     float distance = (myPos - currentEntity.Position).Length();
                     if (distance < existingEntity.Item2)
@@ -717,9 +716,7 @@ namespace GalviRio.Client
                     }
                 }
 
-                List<VendingMachine> vm = JsonConvert.DeserializeObject<List<VendingMachine>>(data);
-
-                vendingMachines = vm;
+                vendingMachines = JsonConvert.DeserializeObject<List<VendingMachine>>(data);
             }
             catch (Exception e)
             {
@@ -750,7 +747,6 @@ namespace GalviRio.Client
                         false
                         );
                     SendNuiMessage(JsonConvert.SerializeObject(o));
-                    o = null;
                 }
                 else
                 {
@@ -764,7 +760,6 @@ namespace GalviRio.Client
                         false
                         );
                     SendNuiMessage(JsonConvert.SerializeObject(o));
-                    o = null;
                 }
             }
             if (GetGameTimer() > soundTimer)
