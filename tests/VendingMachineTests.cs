@@ -1,7 +1,7 @@
 using Xunit;
 
-// One test a job of ../shared/DESIGN.md, each played through stubs/Host; error paths sit with their job.
-public class JobTests
+// One test a feature of the resource, each played through stubs/Host; error paths sit with their feature.
+public class VendingMachineTests
 {
     const string Prompt = "3D text at (0.00, 1.00, 1.00): Press [E] to use Vending Machine";
     const string BuySoda = "money 5; seed 1; wait 3000; spawn prop_vend_soda_01; wait 1500; press 38; wait 20000";
